@@ -100,6 +100,7 @@ namespace LorlaTro
             {
                 Directory.CreateDirectory(folderPath);
             }
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return; // No Windows ACLs to set
 
             DirectoryInfo directoryInfo = new DirectoryInfo(folderPath);
             DirectorySecurity directorySecurity = directoryInfo.GetAccessControl();
@@ -133,8 +134,8 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 Chats.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                 Chats.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 Chats.CoreWebView2.WebMessageReceived += WebView_WebMessageReceived;
-                Chats.CoreWebView2.Navigate("https://chat-portal.example/dashboard/index");
                 await InjectWebSocketMonitoringScript();
+                Chats.CoreWebView2.Navigate(Properties.Settings.Default.PortalUrl);
             }
             catch (UnauthorizedAccessException ex)
             {
@@ -175,7 +176,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 })();
             ";
 
-            await Chats.CoreWebView2.ExecuteScriptAsync(script);
+            await Chats.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(script);
         }
 
         private async void HandleWebMessageAsync(CoreWebView2WebMessageReceivedEventArgs e)
