@@ -121,15 +121,10 @@ namespace Microsoft.Web.WebView2.Core
                 if (message["id"] != null && replies.TryRemove((int)message["id"], out reply))
                     reply.SetResult(message["result"] ?? message);
                 else if ((string)message["method"] == "Runtime.bindingCalled")
-                    control.BeginInvoke((Action<CoreWebView2WebMessageReceivedEventArgs>)RaiseWebMessageReceived, new CoreWebView2WebMessageReceivedEventArgs { Message = (string)message["params"]["payload"] });
+                    control.BeginInvoke((Action<JToken>)(payload => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Message = (string)payload })), message["params"]["payload"]);
                 else if ((string)message["method"] == "Page.loadEventFired")
                     _ = PaintAsync();
             }
-        }
-
-        private void RaiseWebMessageReceived(CoreWebView2WebMessageReceivedEventArgs e)
-        {
-            WebMessageReceived?.Invoke(this, e);
         }
 
         private async Task PaintAsync()
@@ -168,11 +163,11 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 != null)
                 return;
 
-            ProcessStartInfo start = new ProcessStartInfo("chromium", "--headless --no-sandbox --disable-gpu --disable-background-networking --disable-component-update --disable-sync --no-first-run --remote-debugging-port=0 --window-size=" + Width + "," + Height + " \"--user-data-dir=" + environment?.UserDataFolder + "\" about:blank");
+            ProcessStartInfo start = new ProcessStartInfo("sh", "-c \"chromium --headless --no-sandbox --disable-gpu --disable-background-networking --disable-component-update --disable-sync --no-first-run --remote-debugging-port=0 --window-size=" + Width + "," + Height + " '--user-data-dir=" + environment?.UserDataFolder + "' about:blank & exec 2>&-; read x; kill $!; wait\"");
             start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
             start.RedirectStandardError = true;
             browser = Process.Start(start);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => EndBrowser();
             TaskCompletionSource<string> listening = new TaskCompletionSource<string>();
             _ = Task.Run(() =>
             {
@@ -189,15 +184,13 @@ namespace Microsoft.Web.WebView2.WinForms
             CoreWebView2 = core;
         }
 
-        private void EndBrowser()
-        {
-            if (browser != null && !browser.HasExited)
-                browser.Kill();
-        }
-
         protected override void Dispose(bool disposing)
         {
-            EndBrowser();
+            if (browser != null)
+            {
+                browser.StandardInput.Close();
+                browser.WaitForExit();
+            }
             base.Dispose(disposing);
         }
     }
