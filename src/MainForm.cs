@@ -235,7 +235,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         string userImage = staff.image;
 
                         if (currentChatID != chatID && showToast == 0) {
-                            ToastHelper.ShowInteractiveToast(userName, callType, userImage);
+                            ToastHelper.ShowInteractiveToast(userName, callType, userImage, () => showToast = 0);
                             showToast = 1;
                         }
 
@@ -268,8 +268,8 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         {
             await Chats.EnsureCoreWebView2Async();
             Chats.WebMessageReceived += WebView_WebMessageReceived;
-            Chats.CoreWebView2.Navigate(url);
             await InjectWebSocketMonitoringScript();
+            Chats.CoreWebView2.Navigate(url);
         }
 
         private void MainForm_Resize(object sender, EventArgs e)
@@ -289,8 +289,8 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             {
                 if (icons != "0")
                 {
-                    Icon hIcon = LoadIconFromResources("LorlaTro.Resources.badge" + icons + ".ico"); //Number of notifications are appended to the file name
-                    TaskbarManager.Instance.SetOverlayIcon(Handle, hIcon, "");
+                    using (Icon hIcon = LoadIconFromResources("LorlaTro.Resources.badge" + icons + ".ico")) //Number of notifications are appended to the file name
+                        TaskbarManager.Instance.SetOverlayIcon(Handle, hIcon, "");
                 }
             }
 

@@ -23,7 +23,7 @@ namespace LorlaTro
             ShowToast(toast);
         }
 
-        public static async void ShowInteractiveToast(string title, string text, string imageUrl)
+        public static async void ShowInteractiveToast(string title, string text, string imageUrl, Action closed)
         {
             Form toast = CreateToast(title, text, await DownloadImageAsync(imageUrl));
             Button openButton = new Button { Text = "Open", Bounds = new Rectangle(80, 80, 110, 28) };
@@ -37,6 +37,7 @@ namespace LorlaTro
             toast.Controls.Add(openButton);
             toast.Controls.Add(dismissButton);
             toast.Height += 40;
+            toast.FormClosed += (s, e) => closed();
             ShowToast(toast);
         }
 

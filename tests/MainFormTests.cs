@@ -176,7 +176,7 @@ namespace LorlaTro.Tests
         }
 
         [Fact]
-        public async Task OnlyTheFirstCallShowsACallToast()
+        public async Task ACallToastShowsTillItIsClosed()
         {
             await StartAsync(RunMainForm);
 
@@ -188,6 +188,10 @@ namespace LorlaTro.Tests
             await Until(async () => Toasts().Contains("After the calls"));
             await Task.Delay(1000);
             Assert.DoesNotContain("Carol", Toasts());
+
+            form.Invoke((MethodInvoker)(() => Application.OpenForms.OfType<Form>().SelectMany(f => f.Controls.OfType<Button>()).Single(b => b.Text == "Dismiss").PerformClick()));
+            await Post("/call", new { name = "Dave", chatId = "9", hasVideo = false, image = Portal + "/avatar.png" });
+            await Until(async () => Toasts().Contains("Dave|Audio Call"));
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the Windows API Code Pack's taskbar: keeps each window's overlay icon and logs it.
+// Stand-in for the Windows API Code Pack's taskbar: keeps a copy of each window's overlay icon and logs it.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -13,7 +13,7 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
 
         public void SetOverlayIcon(IntPtr windowHandle, Icon icon, string accessibilityText)
         {
-            Overlays[windowHandle] = icon;
+            Overlays[windowHandle] = icon == null ? null : (Icon)icon.Clone();
             Console.WriteLine(icon == null ? "Taskbar overlay cleared" : "Taskbar overlay set");
         }
     }
