@@ -202,17 +202,17 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 
                 message = message.Replace("\"have-a-message\",", "");
 
-                dynamic staff = JsonConvert.DeserializeObject(message);
+                dynamic payload = JsonConvert.DeserializeObject(message);
 
-                if( staff["action"] == "new-message" && staff["sendNotification"] == true)
+                if( payload["action"] == "new-message" && payload["sendNotification"] == true)
                 {
 
-                    string senderName = staff.name.ToString();
-                    string latestMsg = staff.newMessage.message.ToString();
+                    string senderName = payload.name.ToString();
+                    string latestMsg = payload.newMessage.message.ToString();
 
-                    string userImage = staff.image;
-                    string currentChatID = staff.newMessage.chatId;
-                    string pageLink = staff.pageLink;
+                    string userImage = payload.image;
+                    string currentChatID = payload.newMessage.chatId;
+                    string pageLink = payload.pageLink;
 
                     if (currentChatID != chatID && msgID != latestMsg)
                     {
@@ -227,19 +227,19 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 
                 else
                 {
-                    if( staff["action"] == "new-call" && staff["sendNotification"] == true)
+                    if( payload["action"] == "new-call" && payload["sendNotification"] == true)
                     {
-                        string callType = staff["hasVideo"] == true ? "Video Call" : "Audio Call";
-                        string currentChatID = staff.chatId;
-                        string userName = staff.name;
-                        string userImage = staff.image;
+                        string callType = payload["hasVideo"] == true ? "Video Call" : "Audio Call";
+                        string currentChatID = payload.chatId;
+                        string userName = payload.name;
+                        string userImage = payload.image;
 
                         if (currentChatID != chatID && showToast == 0) {
                             ToastHelper.ShowInteractiveToast(userName, callType, userImage, () => showToast = 0);
                             showToast = 1;
                         }
 
-                        Console.WriteLine(staff);
+                        Console.WriteLine(payload);
                     }
 
                 }
