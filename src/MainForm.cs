@@ -27,7 +27,7 @@ namespace LorlaTro
         private string pageLink = "";
         private WebView2 Chats;
         private bool isDragging = false;
-        private string msgID = "";
+        private string lastMessage = "";
         private int showToast = 0;
         private System.ComponentModel.IContainer components = null;
 
@@ -214,7 +214,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     string currentChatID = payload.newMessage.chatId;
                     string pageLink = payload.pageLink;
 
-                    if (currentChatID != chatID && msgID != latestMsg)
+                    if (currentChatID != chatID && lastMessage != latestMsg)
                     {
 
                         Show_NotificationBadge(icons);
@@ -222,7 +222,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 
                     }
 
-                    msgID = latestMsg;
+                    lastMessage = latestMsg;
                 }
 
                 else
